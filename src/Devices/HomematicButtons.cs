@@ -121,7 +121,7 @@ namespace SOLNOTEC.Devices
             if (key0 < 0) return;
             DateTime t = DateTime.UtcNow;
 
-            if (press == "RELEASE")
+            if (press == "PRESS_LONG_RELEASE")
             {
                 // Clearing the record lets the next long press on this key fire at once.
                 lastLongPress.Remove(key0);
@@ -129,17 +129,17 @@ namespace SOLNOTEC.Devices
             }
 
             // a long press counts once - repeats within a second are dropped
-            if (press == "ON" || press == "LONG")
+            if (press == "PRESS_LONG" || press == "PRESS_CONT")
             {
                 // Every repeat updates the time stamp, so a key that keeps repeating less than a
-                // second apart fires only once. Example: ON at 0.0 s fires, LONG at 0.6 s is
-                // dropped, and LONG at 1.8 s fires again.
+                // second apart fires only once. Example: PRESS_LONG at 0.0 s fires, PRESS_CONT at 0.6 s
+                // is dropped, and PRESS_CONT at 1.8 s fires again.
                 bool repeated = lastLongPress.TryGetValue(key0, out DateTime last) && (t - last).TotalSeconds < 1;
                 lastLongPress[key0] = t;
                 if (repeated) return;
                 press = "ON";
             }
-            // Any other press value, after RELEASE has been handled, is dropped.
+            // Any other press value, after PRESS_LONG_RELEASE has been handled, is dropped.
             if (press != "PRESS_SHORT" && press != "ON") return;
             // Example: a long press on the key at position 2 gives entry 5.
             int key1 = key0 * 2 + (press == "ON" ? 1 : 0);
@@ -161,9 +161,9 @@ namespace SOLNOTEC.Devices
             // mark our own actuation so its echo is ignored
             ownPressIndex = index;
             ownPressTime = DateTime.UtcNow;
-            // Example: index 3 sends "ON" to the key at position 1, and index 2 sends
+            // Example: index 3 sends "PRESS_LONG" to the key at position 1, and index 2 sends
             // "PRESS_SHORT" to that same key.
-            Owner.setValue(this, Keys[index / 2].Address, index % 2 == 0 ? "PRESS_SHORT" : "ON", true);
+            Owner.setValue(this, Keys[index / 2].Address, index % 2 == 0 ? "PRESS_SHORT" : "PRESS_LONG", true);
         }
     }
 }

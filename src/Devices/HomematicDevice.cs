@@ -84,9 +84,9 @@ namespace SOLNOTEC.Devices
                 foreach (HomematicChannel c in channels.Where(c => Climates.Contains(c.Type) || c.has("CLIMATE") || c.has("ACTUAL_TEMPERATURE") || c.has("ACTUAL_HUMIDITY")))
                     d.Add(new HomematicSensor(owner, s, c, false));
 
-            // A channel with a STATE reading becomes a sensor here even if it was already made a
-            // switch.
-            foreach (HomematicChannel c in channels.Where(c => Contacts.Contains(c.Type) || c.has("STATE")))
+            // Contact, motion and water channels, and any other channel with a STATE reading that
+            // was not already made a device, become sensors.
+            foreach (HomematicChannel c in channels.Where(c => (Contacts.Contains(c.Type) || Motions.Contains(c.Type) || Waters.Contains(c.Type) || c.has("STATE")) && !d.Any(x => x.DeviceId == c.Address)))
                 d.Add(new HomematicSensor(owner, s, c, false));
 
             // the keys make one button device

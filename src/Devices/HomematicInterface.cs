@@ -30,12 +30,12 @@ namespace SOLNOTEC.Devices
         /// The HTTP client is reached only through this internal get and set pair, not a property,
         /// so it stays hidden outside the assembly.
         /// </summary>
-        internal SOLNOTECHttp http()
+        internal SOLNOTECHttp cbn()
         {
             return httpClient;
         }
 
-        internal void http(SOLNOTECHttp b)
+        internal void cbn(SOLNOTECHttp b)
         {
             httpClient = b;
         }

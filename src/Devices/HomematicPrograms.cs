@@ -26,7 +26,7 @@ namespace SOLNOTEC.Devices
 		{
 			this.Owner = owner;
 			usePress = true;
-			ID = "PROGRAMS";
+			ID = SOLNOTECHomematic.cProgramsId;
 			Name = "Programs";
 			Address = owner.Address;
 			Manufacturer = "Alex Sample (SOLNOTEC)";

@@ -91,6 +91,14 @@ namespace SOLNOTEC.Devices
 				(next.Type) == type ? next : null;
 		}
 
+		/// <summary>
+		/// The serial number is the device address, which every channel address starts with.
+		/// </summary>
+		public string getSerial()
+		{
+			return Address;
+		}
+
 		public string nameOf(HomematicChannel c, bool several)
 		{
 			string cname = (c.Name ?? string.Empty).Trim();

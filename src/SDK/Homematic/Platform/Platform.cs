@@ -155,7 +155,7 @@ namespace SOLNOTEC.SDK.Homematic.Platform
 
             // The result has three states: false is a rejected login, null is treated below as no
             // answer at this address, and true continues to the link.
-            var checkLogin = _client.checkLogin(tcpIpAddress, testPassword, testUsername, tls);
+            var checkLogin = _client.checkLogin(tcpIpAddress, testUsername, testPassword, tls);
             if (checkLogin == false)
             {
                 linkDone();
@@ -175,7 +175,7 @@ namespace SOLNOTEC.SDK.Homematic.Platform
                     // With TLS off, the unit is probed once more with TLS on; a plain port of 80
                     // is dropped so the probe goes to the host alone, and any non-null reply
                     // counts as a TLS answer.
-                    var checkLoginVerifyTls = _client.checkLogin(port == 80 ? ip : tcpIpAddress, testPassword, testUsername, true);
+                    var checkLoginVerifyTls = _client.checkLogin(port == 80 ? ip : tcpIpAddress, testUsername, testPassword, true);
                     answersTls = checkLoginVerifyTls != null;
                 }
 
@@ -269,6 +269,15 @@ namespace SOLNOTEC.SDK.Homematic.Platform
             {
                 onException(@"Platform::runLink(string ip, string password, string username, bool useTls, int portTls);", exception);
             }
+        }
+
+        /// <summary>
+        /// The background link: the client keeps retrying a unit that does not answer yet, and the
+        /// TLS port setting is the port it takes for the callback listener.
+        /// </summary>
+        private void run(string ip, string password, string username, bool useTls, int portTls)
+        {
+            _client.Link(ip, username, password, useTls, portTls, true);
         }
 
         /// <summary>

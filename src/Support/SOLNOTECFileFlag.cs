@@ -12,6 +12,7 @@ namespace SOLNOTEC.Support
 		public Action<bool> onChanged;
 		public Action<string, Exception> onException;
 
+		private readonly object sync = new object();
 		private readonly string path;
 		private SOLNOTECTimer timer;
 		private volatile bool set;
@@ -28,7 +29,7 @@ namespace SOLNOTEC.Support
 		{
 			try { set = File.Exists(path); }
 			catch (Exception ex) { onException?.Invoke("SOLNOTECFileFlag.Start(" + path + ")", ex); }
-			lock (this)
+			lock (sync)
 			{
 				if (disposed || timer != null) { return; }
 				timer = new SOLNOTECTimer(poll, 1d, true, true);
@@ -50,7 +51,7 @@ namespace SOLNOTEC.Support
 		public void Dispose()
 		{
 			SOLNOTECTimer old;
-			lock (this)
+			lock (sync)
 			{
 				disposed = true;
 				old = timer;

@@ -12,13 +12,14 @@ namespace SOLNOTEC.Support
 		public Action<string, Exception> onException;
 		public Action onTimedout;
 
+		private readonly object sync = new object();
 		private SOLNOTECTimer timer;
 
 		public void Start(int seconds)
 		{
 			SOLNOTECTimer created = new SOLNOTECTimer(tick, seconds, true, lowPriority);
 			SOLNOTECTimer old;
-			lock (this)
+			lock (sync)
 			{
 				old = timer;
 				timer = created;
@@ -35,7 +36,7 @@ namespace SOLNOTEC.Support
 		public void Dispose()
 		{
 			SOLNOTECTimer old;
-			lock (this)
+			lock (sync)
 			{
 				old = timer;
 				timer = null;

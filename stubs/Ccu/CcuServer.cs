@@ -137,7 +137,6 @@ namespace Ccu
                 }
                 callbacks.Clear();
             }
-            System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew();
             stop.Cancel();
             if (app != null)
             {
@@ -149,9 +148,7 @@ namespace Ccu
                 {
                     log("stop: " + ex.Message);
                 }
-                log("TIMING stopped " + sw.ElapsedMilliseconds);
                 ((IDisposable)app).Dispose();
-                log("TIMING disposed " + sw.ElapsedMilliseconds);
             }
             http.Dispose();
             certificate?.Dispose();

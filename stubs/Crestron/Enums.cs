@@ -22,4 +22,8 @@ namespace Crestron.DeviceDrivers.EntityModel
 
 namespace Crestron.RAD.Common.Enums
 {
+    // Named by the driver's files; none of its members is called.
+    public enum CommonEnumsPlaceholder
+    {
+    }
 }

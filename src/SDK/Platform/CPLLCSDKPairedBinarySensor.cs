@@ -26,6 +26,25 @@ namespace SOLNOTEC.SDK.Platform
 
         private CPLLCSDKDeviceRelay _paired;
 
+        /// <summary>
+        /// Shows a relay that only reports, such as a smoke detector, as a sensor; the label and
+        /// question name what its on state means.
+        /// </summary>
+        public CPLLCSDKPairedBinarySensor(CPLLCSDKPlatform owner, SOLNOTECRelayDevice relay, CPLLCSDKOverride settings, string label, string question)
+             : base(owner, relay.ID)
+        {
+            Device = relay;
+            set_sensor(relay);
+            Base = this;
+            Entity = this;
+            _module = typeof(CPLLCSDKPairedBinarySensor).Name;
+            UxCategory = DeviceUxCategory.Sensor;
+            Settings.ui = label;
+            Settings.textClose = question;
+            Settings.uiTitle = relay.Name;
+            set_paired(new CPLLCSDKDeviceRelay(Base, relay));
+        }
+
         private SOLNOTECRelayDevice sensor() { return _sensor; }
         private void set_sensor(SOLNOTECRelayDevice value) { _sensor = value; }
 

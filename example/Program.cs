@@ -6,6 +6,7 @@ using System.Linq;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK;
 using Crestron.SimplSharp;
+using SOLNOTEC.License;
 using SOLNOTEC.SDK.Homematic.Platform;
 using SOLNOTEC.SDK.Platform.Interfaces;
 
@@ -39,6 +40,7 @@ namespace Example
                 }
             }
 
+            Console.WriteLine($"firmware \"{SOLNOTECHomeVersion.version()}\", at least 2.8: {SOLNOTECHomeVersion.atLeast(2, 8)}");
             var platform = new Platform(new DriverControllerCreationArgs(), new DriverImplementationResources());
             Console.WriteLine("settings:");
             foreach (var item in platform.Configuration.Items)
@@ -75,9 +77,10 @@ namespace Example
         {
             int n;
             lock (numbered) n = numbered.IndexOf(wrapper) + 1;
+            if (n == 0) return;
             string kind = wrapper.GetType().Name.Replace("CPLLCSDKPaired", string.Empty);
             string state = string.Join(", ", wrapper.State.Select(x => $"{x.Key}={x.Value}"));
-            Console.WriteLine($"{what} {n} {kind} \"{wrapper.Name}\" {state}");
+            Console.WriteLine($"{what} {n} {kind} ({wrapper.UxCategory}) \"{wrapper.Name}\" {state}");
         }
     }
 }

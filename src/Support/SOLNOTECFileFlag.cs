@@ -27,8 +27,8 @@ namespace SOLNOTEC.Support
 
 		public void Start()
 		{
-			try { set = File.Exists(path); }
-			catch (Exception ex) { onException?.Invoke("SOLNOTECFileFlag.Start(" + path + ")", ex); }
+			// A flag already there at the start is reported like one that appears.
+			poll();
 			lock (sync)
 			{
 				if (disposed || timer != null) { return; }

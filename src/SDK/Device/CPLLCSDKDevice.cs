@@ -59,6 +59,10 @@ namespace SOLNOTEC.SDK.Device
             return double.Parse(value ?? string.Empty, NumberStyles.Float, CultureInfo.InvariantCulture);
         }
 
+        /// <summary>The controller's percent (or degrees, with full 360) as the model's 0 to 1, and back.</summary>
+        protected static double fraction(string value, double full = 100) { return number(value) / full; }
+        protected static double shown(double value, double full = 100) { return Math.Round(value * full); }
+
         public virtual void Dispose() { }
     }
 }

@@ -42,8 +42,8 @@ namespace SOLNOTEC.SDK.Device
         protected override void read()
         {
             State["on"] = light.isOn;
-            if (light.isDimmable) State["level"] = light.I;
-            if (light.isColor) { State["hue"] = light.H; State["saturation"] = light.S; }
+            if (light.isDimmable) State["level"] = shown(light.I);
+            if (light.isColor) { State["hue"] = shown(light.H, 360); State["saturation"] = shown(light.S); }
             if (light.isCCT) State["kelvin"] = light.T;
         }
 
@@ -53,10 +53,10 @@ namespace SOLNOTEC.SDK.Device
             {
                 case "on": light.setOn(); return true;
                 case "off": light.setOff(); return true;
-                case "level": light.I = number(value); light.setI(); return true;
+                case "level": light.I = fraction(value); light.setI(); return true;
                 case "kelvin": if (!light.isCCT) return false; light.T = number(value); light.setT(); return true;
-                case "hue": if (!light.isColor) return false; light.H = number(value); light.setH(); return true;
-                case "saturation": if (!light.isColor) return false; light.S = number(value); light.setS(); return true;
+                case "hue": if (!light.isColor) return false; light.H = fraction(value, 360); light.setH(); return true;
+                case "saturation": if (!light.isColor) return false; light.S = fraction(value); light.setS(); return true;
             }
             return false;
         }
@@ -86,8 +86,8 @@ namespace SOLNOTEC.SDK.Device
         protected override void read()
         {
             State["state"] = cover.state;
-            if (cover.hasPosition) State["position"] = cover.position;
-            if (cover.hasTilt) State["tilt"] = cover.tilt;
+            if (cover.hasPosition) State["position"] = shown(cover.position);
+            if (cover.hasTilt) State["tilt"] = shown(cover.tilt);
         }
 
         public override bool command(string name, string value)
@@ -97,8 +97,8 @@ namespace SOLNOTEC.SDK.Device
                 case "open": cover.setOpen(); return true;
                 case "close": cover.setClose(); return true;
                 case "stop": if (!cover.hasStop) return false; cover.setStop(); return true;
-                case "position": if (!cover.hasPosition) return false; cover.setPosition(number(value)); return true;
-                case "tilt": if (!cover.hasTilt) return false; cover.setTiltPosition(number(value)); return true;
+                case "position": if (!cover.hasPosition) return false; cover.setPosition(fraction(value)); return true;
+                case "tilt": if (!cover.hasTilt) return false; cover.setTiltPosition(fraction(value)); return true;
             }
             return false;
         }

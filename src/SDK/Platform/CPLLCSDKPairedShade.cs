@@ -1,73 +1,18 @@
 /*
- * Wraps a shade for the device-driver platform, forwarding linking, UI refresh and the controller's
- * commands to its paired object.
+ * Wraps a shade for the device-driver platform.
  */
-using System.Collections.Generic;
 using Crestron.DeviceDrivers.EntityModel;
-using Crestron.DeviceDrivers.EntityModel.Data;
-using Crestron.DeviceDrivers.SDK;
-using Crestron.DeviceDrivers.SDK.EntityModel;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Device;
 
 namespace SOLNOTEC.SDK.Platform
 {
-    public class CPLLCSDKPairedShade : CPLLCSDKPlatformExtension
+    public class CPLLCSDKPairedShade : CPLLCSDKPairedDevice<SOLNOTECCoverDevice, CPLLCSDKDeviceShade>
     {
-        private SOLNOTECCoverDevice _device;
-        private CPLLCSDKDeviceShade _paired;
-
         public CPLLCSDKPairedShade(CPLLCSDKPlatform owner, SOLNOTECCoverDevice device, CPLLCSDKOverride settings, bool hasStop, bool hasPosition)
-            : base(owner, device.ID)
+            : base(owner, device, @"Shade", DeviceUxCategory.Shade)
         {
-            Device = device;
-            _device = device;
-            Base = this;
-            Entity = this;
-            _module = typeof(CPLLCSDKPairedShade).Name;
-            UxCategory = DeviceUxCategory.Shade;
-            Settings.uiTitle = device.Name;
             _paired = new CPLLCSDKDeviceShade(Base, device);
-        }
-
-        public override string ToString()
-        {
-            return @"Paired Shade: " + _device.Name;
-        }
-
-        public override void updateDevice(SOLNOTECBaseDevice device)
-        {
-            onConsole?.Invoke($@"{_module}::{nameof(updateDevice)} {_device.Name}");
-            _device = (SOLNOTECCoverDevice)device;
-        }
-
-        public override void Link()
-        {
-            onConsole?.Invoke($@"{_module}::Link({_device.Name} {nameof(isTesting)}={isTesting})");
-            _name = _device.Name;
-            _paired.onConsole = toConsole;
-            _paired.onException = onException;
-            _paired.Link();
-        }
-
-        protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
-        {
-            return applyPaired(_device, action, stepId, values, () => applyPage(_paired));
-        }
-
-        public override void Update()
-        {
-            _paired.update();
-        }
-
-        public override void onInitialize()
-        {
-            _paired.updateUIInitialize();
-        }
-
-        public override void onUpdate()
-        {
-            _paired.updateUI();
         }
     }
 }

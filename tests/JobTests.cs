@@ -121,6 +121,8 @@ namespace Tests
             Assert.True(heating.Command("mode", "Auto"));
             Rig.Shows(heating, "mode", "Auto");
             Assert.False(heating.Command("mode", "Cool"));
+            rig.Ccu.Set("LEQ0000007:4", "ACTUAL_TEMPERATURE", 19.0);
+            Rig.Shows(heating, "temperature", 19);
         }
 
         [Fact]
@@ -148,7 +150,8 @@ namespace Tests
             Rig.Shows(rig["Kitchen Light"], "on", false);
             Assert.True(rig["Office Outlet"].Command("on", ""));
             rig.Holds("LEQ0000004:1", "STATE", true);
-            Rig.Shows(rig["Office Outlet"], "on", true);
+            rig.Ccu.Set("LEQ0000004:1", "STATE", false);
+            Rig.Shows(rig["Office Outlet"], "on", false);
         }
 
         [Fact]
@@ -164,6 +167,8 @@ namespace Tests
             rig.Holds("LEQ0000012:3", "PRESS_SHORT", true);
             System.Threading.Thread.Sleep(1000);
             Assert.Equal(0, Rig.State(remote, "pressed"));
+            Assert.True(remote.Command("press", "1"));
+            rig.Holds("LEQ0000012:1", "PRESS_LONG", true);
         }
 
         [Fact]

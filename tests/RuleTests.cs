@@ -45,6 +45,16 @@ namespace Tests
         }
 
         [Fact]
+        public void Firmware_answers_are_parsed_with_either_prefix()
+        {
+            var parse = typeof(SOLNOTEC.License.SOLNOTECHomeVersion).GetMethod("parseFirmware", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            var match = (System.Text.RegularExpressions.Match)parse.Invoke(null, new object[] { "Controller\r\nCE3s : 3.12.5 (build)" });
+            Assert.Equal(new[] { "3.12.5", "3", "12" }, new[] { match.Groups[1].Value, match.Groups[2].Value, match.Groups[3].Value });
+            Assert.False(((System.Text.RegularExpressions.Match)parse.Invoke(null, new object[] { "RAD: unknown" })).Success);
+            Assert.False(((System.Text.RegularExpressions.Match)parse.Invoke(null, new object[] { null })).Success);
+        }
+
+        [Fact]
         public void Link_errors_go_to_their_settings()
         {
             using var rig = new Rig();
@@ -52,6 +62,7 @@ namespace Tests
             Assert.Equal(new[] { "IP" }, rig.Apply(("TCPPort", 8199)).Keys);
             Assert.Empty(rig.Apply(("IP", " ")));
             Assert.DoesNotContain(rig.CcuLog, x => x.Contains("registered"));
+            rig.Link();
         }
 
         [Fact]

@@ -66,6 +66,29 @@ namespace Tests
         }
 
         [Fact]
+        public void Tls_raises_port_80_to_443_and_default_ports_leave_the_bare_host()
+        {
+            var text = new System.IO.StringWriter();
+            var console = System.Console.Out;
+            System.Console.SetOut(System.IO.TextWriter.Synchronized(text));
+            string flag = System.IO.Path.Combine(System.IO.Directory.CreateDirectory("debug").FullName, "SOLNOTEC.SDK.Homematic");
+            System.IO.File.WriteAllText(flag, string.Empty);
+            try
+            {
+                using var rig = new Rig();
+                Assert.Equal(new[] { "IP" }, rig.Apply(("TCPPort", 80), ("TLSEnable", true)).Keys);
+                rig.Apply(("TCPPort", 443));
+                Rig.Until(() => text.ToString().Contains("checkLogin(host = 127.0.0.1, username = Admin, useTls = True)"));
+                Rig.Until(() => text.ToString().Contains("checkLogin(host = 127.0.0.1:443, username = Admin, useTls = False)"));
+            }
+            finally
+            {
+                System.IO.File.Delete(flag);
+                System.Console.SetOut(console);
+            }
+        }
+
+        [Fact]
         public void A_tls_only_unit_asks_for_tls_and_links_with_it()
         {
             using var rig = new Rig(tls: true);

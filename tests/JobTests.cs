@@ -44,6 +44,8 @@ namespace Tests
             Assert.Equal("Shade", kind("Bedroom Blind"));
             Assert.Equal("Lock", kind("Front Door Lock"));
             Assert.Equal("HVAC", kind("Bathroom Heating"));
+            Assert.Equal("HVAC", kind("Bedroom Radiator"));
+            Assert.Equal("HVAC", kind("Study Heating"));
             Assert.Equal("Sensor", kind("Patio Door Contact"));
             Assert.Equal("Sensor", kind("Hall Motion Sensor"));
             Assert.Equal("Sensor", kind("Laundry Water Sensor"));
@@ -108,6 +110,7 @@ namespace Tests
         {
             using var rig = new Rig().Link();
             var heating = rig["Bathroom Heating"];
+            Rig.Shows(heating, "temperature", 20.5);
             Assert.True(heating.Command("setpoint", "22.3"));
             rig.Holds("LEQ0000007:4", "SETPOINT", 22.5);
             Rig.Shows(heating, "smart", "Manual");
@@ -123,6 +126,13 @@ namespace Tests
             Assert.False(heating.Command("mode", "Cool"));
             rig.Ccu.Set("LEQ0000007:4", "ACTUAL_TEMPERATURE", 19.0);
             Rig.Shows(heating, "temperature", 19);
+
+            var radiator = rig["Bedroom Radiator"];
+            Assert.True(radiator.Command("setpoint", "22.3"));
+            rig.Holds("LEQ0000013:1", "SET_POINT_TEMPERATURE", 22.5);
+            Assert.True(radiator.Command("mode", "Off"));
+            rig.Holds("LEQ0000013:1", "SET_POINT_MODE", 1);
+            Rig.Shows(radiator, "mode", "Off");
         }
 
         [Fact]

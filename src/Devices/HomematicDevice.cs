@@ -58,7 +58,7 @@ namespace SOLNOTEC.Devices
             List<HomematicChannel> channels = s.channels();
 
             // Only the first thermostat channel is used.
-            HomematicChannel thermostat = channels.FirstOrDefault(c => c.Type == "HEATING_CLIMATECONTROL_TRANSCEIVER");
+            HomematicChannel thermostat = channels.FirstOrDefault(c => Thermostats.Contains(c.Type));
             if (thermostat != null) d.Add(new HomematicThermostat(owner, s, thermostat));
 
             // A KEY channel is both a switch and a key, and any unrecognised type also becomes a

@@ -80,7 +80,7 @@ namespace SOLNOTEC.Devices
 				private void updateChannel( HomematicChannel value ) => this.channel = value;
 
 				public SOLNOTECBaseDevice Device => this;
-				public bool isIP => this.Channel.Type == "HmIP-eTRV-2";
+				public bool isIP => this.State.Type == "HmIP-eTRV-2";
 
 				private string targetDataPoint()
 				{

@@ -57,9 +57,9 @@ namespace SOLNOTEC.Devices
 				}
 
 				/// <summary>
-				/// Appends exactly one value element. int and long both go out as i4 using their
-				/// Int64 text. float, double and decimal use the round-trip "R" format in invariant
-				/// culture, so 21.5 stays "21.5" under any system culture.
+				/// Appends exactly one value element. int, and a long within the i4 range, go out as
+				/// i4; a larger long goes out as double. float, double and decimal use the round-trip
+				/// "R" format in invariant culture, so 21.5 stays "21.5" under any system culture.
 				/// </summary>
 				private static void Value( StringBuilder xml, object value )
 				{
@@ -73,11 +73,11 @@ namespace SOLNOTEC.Devices
 					{
 						xml.Append( "<boolean>" ).Append( ( bool) value ? "1" : "0" ).Append( "</boolean>" );
 					}
-					else if ( value is int || value is long )
+					else if ( value is int || value is long && (long) value >= int.MinValue && (long) value <= int.MaxValue )
 					{
 						xml.Append( "<i4>" ).Append( Convert.ToInt64( value ).ToString( CultureInfo.InvariantCulture ) ).Append( "</i4>" );
 					}
-					else if ( value is double || value is float || value is decimal )
+					else if ( value is double || value is float || value is decimal || value is long )
 					{
 						xml.Append( "<double>" ).Append( Convert.ToDouble( value ).ToString( "R", CultureInfo.InvariantCulture ) ).Append( "</double>" );
 					}

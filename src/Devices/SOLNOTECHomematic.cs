@@ -660,7 +660,7 @@ namespace SOLNOTEC.Devices
             {
                 // The Interface's reply is taken as that Interface's device descriptions when it
                 // is a list; null, a fault or any other type means the Interface did not answer.
-                object answer = request(b, "Interface.ping", System.Array.Empty<object>());
+                object answer = request(b, "listDevices", System.Array.Empty<object>());
                 HomematicFault fault = answer as HomematicFault;
                 if (fault != null && (fault.Code == 401 || fault.Code == 403))
                 {
@@ -828,7 +828,7 @@ namespace SOLNOTEC.Devices
         // Reads the current values of the channels that carry readable datapoints.
         private void valuesFor(HomematicState device)
         {
-            // Reads the MASTER paramset of channel 0 and of every channel whose type isRead
+            // Reads the VALUES paramset of channel 0 and of every channel whose type isRead
             // accepts, one blocking call each, stopping when disposal starts.
             onConsole?.Invoke("valuesFor() - " + device.Address);
             HomematicInterface iface = Interfaces.FirstOrDefault(b => b.Name == device.Interface);
@@ -840,7 +840,7 @@ namespace SOLNOTEC.Devices
                 if (disposing) { return; }
                 if (channel.Index == 0 || HomematicDevice.isRead(channel.Type))
                 {
-                    Dictionary<string, object> values = request(iface, "getParamset", new object[] { channel.Address, "MASTER" }) as Dictionary<string, object>;
+                    Dictionary<string, object> values = request(iface, "getParamset", new object[] { channel.Address, "VALUES" }) as Dictionary<string, object>;
                     if (values != null) { channel.take(values); }
                 }
             }
@@ -1018,7 +1018,7 @@ namespace SOLNOTEC.Devices
                     // while a present one is alive, a relink lists its devices.
                     if (!b.Present)
                     {
-                        appeared |= request(b, "Interface.ping", System.Array.Empty<object>()) is List<object>;
+                        appeared |= request(b, "listDevices", System.Array.Empty<object>()) is List<object>;
                         continue;
                     }
 
@@ -1348,11 +1348,11 @@ namespace SOLNOTEC.Devices
             worker.Enqueue(item);
         }
 
-        // Sets the master paramset of one channel, every listed value at once.
+        // Sets the values paramset of one channel, every listed value at once.
         public void putParamset(IHomematicDevice device, string address, Dictionary<string, object> values)
         {
             // A null values map is dropped like an unknown Interface; the whole map is written in
-            // one putParamset call on the MASTER set.
+            // one putParamset call on the VALUES set.
             onConsole?.Invoke($"putParamset(device.DeviceId = {device?.DeviceId}, address = {address}, values = {values?.Count})");
             HomematicInterface iface = Interfaces.FirstOrDefault(b => b.Name == device?.Interface);
             if (iface == null || values == null) { return; }
@@ -1414,7 +1414,7 @@ namespace SOLNOTEC.Devices
 
                 // A request with a values map becomes putParamset, otherwise setValue with
                 // address, key and value.
-                object reply = set.values() != null ? request(set.target(), "putParamset", new object[] { set.address(), "MASTER", set.values() }) : request(set.target(), "setValue", new object[] { set.address(), set.key(), set.data() });
+                object reply = set.values() != null ? request(set.target(), "putParamset", new object[] { set.address(), "VALUES", set.values() }) : request(set.target(), "setValue", new object[] { set.address(), set.key(), set.data() });
                 // A null reply covers no answer, a missing helper or an exception inside request.
                 if (reply == null) { onError?.Invoke(string.Format("Cannot set {0}", set)); }
                 else if (reply is HomematicFault) { onError?.Invoke(string.Format("Cannot set {0} - {1}", set, reply)); }

@@ -507,11 +507,12 @@ namespace Ccu
         {
             switch (method)
             {
-                case "Interface.ping":
                 case "listDevices":
                     return Descriptions(iface);
                 case "getParamset":
-                    return new Dictionary<string, object>(Channel(iface, args, 2).Values);
+                    // The stand-in keeps no device configuration: MASTER reads empty and drops writes.
+                    CcuChannel read = Channel(iface, args, 2);
+                    return Paramset(args) == "VALUES" ? new Dictionary<string, object>(read.Values) : new Dictionary<string, object>();
                 case "setValue":
                     (CcuDevice device, CcuChannel channel) = Target(iface, args, 3);
                     Store(device, channel, Text(args[1]), args[2]);
@@ -519,7 +520,10 @@ namespace Ccu
                 case "putParamset":
                     (CcuDevice owner, CcuChannel target) = Target(iface, args, 3);
                     Dictionary<string, object> values = args[2] as Dictionary<string, object> ?? throw new CcuFault(-1, "putParamset needs a struct");
-                    Store(owner, target, values);
+                    if (Paramset(args) == "VALUES")
+                    {
+                        Store(owner, target, values);
+                    }
                     return "";
                 case "init":
                     Init(iface, args.Count > 0 ? Text(args[0]) : "", args.Count > 1 ? Text(args[1]) : "");
@@ -532,10 +536,17 @@ namespace Ccu
                     }
                     return true;
                 case "system.listMethods":
-                    return new List<object> { "Interface.ping", "listDevices", "getParamset", "setValue", "putParamset", "init", "ping", "system.listMethods" };
+                    return new List<object> { "listDevices", "getParamset", "setValue", "putParamset", "init", "ping", "system.listMethods" };
                 default:
                     throw new CcuFault(-1, "unknown method " + method);
             }
+        }
+
+        // The paramset key of getParamset and putParamset: VALUES or MASTER.
+        private static string Paramset(List<object> args)
+        {
+            string key = Text(args[1]);
+            return key == "VALUES" || key == "MASTER" ? key : throw new CcuFault(-1, "unknown paramset " + key);
         }
 
         private static string Text(object value)

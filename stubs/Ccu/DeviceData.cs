@@ -15,7 +15,7 @@ namespace Ccu
         public int Version;
         public List<CcuChannel> Channels = new List<CcuChannel>();
 
-        // Device description as Interface.ping and newDevices deliver it.
+        // Device description as listDevices and newDevices deliver it.
         public Dictionary<string, object> Description()
         {
             return new Dictionary<string, object>

@@ -30,14 +30,14 @@ namespace SOLNOTEC.Devices
         /// The HTTP client is reached only through this internal get and set pair, not a property,
         /// so it stays hidden outside the assembly.
         /// </summary>
-        internal SOLNOTECHttp cbn()
+        internal SOLNOTECHttp http()
         {
             return httpClient;
         }
 
-        internal void cbn(SOLNOTECHttp b)
+        internal void http(SOLNOTECHttp client)
         {
-            httpClient = b;
+            httpClient = client;
         }
 
         private string callbackId = string.Empty;

@@ -269,12 +269,12 @@ namespace SOLNOTEC.Devices
             // A full teardown deregisters the callback from every answering Interface.
             if (full && registered && loggedIn)
             {
-                foreach (HomematicInterface b in owned.Where(i => i.Present))
+                foreach (HomematicInterface iface in owned.Where(i => i.Present))
                 {
                     // An init carrying only the URL, without a callback id, is sent to drop the
                     // registration; it must run before the Interface helpers are disposed below
                     // because request needs them.
-                    request(b, "init", new object[] { string.Format("http://{0}:{1}{2}", CallbackHost, CallbackPort, cPath) });
+                    request(iface, "init", new object[] { string.Format("http://{0}:{1}{2}", CallbackHost, CallbackPort, cPath) });
                 }
             }
 
@@ -305,7 +305,7 @@ namespace SOLNOTEC.Devices
             eventWorker?.Stop(false);
             api?.Dispose();
             // Close the connections the Interfaces are holding.
-            foreach (HomematicInterface b in owned) { b.cbn()?.Dispose(); }
+            foreach (HomematicInterface iface in owned) { iface.http()?.Dispose(); }
         }
 
         /// <summary>
@@ -318,7 +318,7 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke($"setConsole(console = {console != null})");
             if (callApi != null) { callApi.onConsole = console; }
             if (callback != null) { callback.onConsole = console; }
-            foreach (HomematicInterface b in Interfaces) { if (b.cbn() != null) { b.cbn().onConsole = console; } }
+            foreach (HomematicInterface iface in Interfaces) { if (iface.http() != null) { iface.http().onConsole = console; } }
             foreach (IHomematicDevice device in deviceList()) { device.Device.onConsole = console; }
         }
 
@@ -351,7 +351,7 @@ namespace SOLNOTEC.Devices
             // 401 or 403 becomes a HomematicFault with that code; anything else is the parsed
             // XML-RPC reply.
             onConsole?.Invoke($"request(iface.Name = {iface?.Name}, method = {method})");
-            HttpLib api = iface?.cbn();
+            HttpLib api = iface?.http();
             if (api == null) { return null; }
 
             try
@@ -521,15 +521,15 @@ namespace SOLNOTEC.Devices
                             new HomematicInterface { Name = "HmIP-RF",    Port = 2010, TlsPort = 42010 },
                             new HomematicInterface { Name = "BidCos-Wired", Port = 2000, TlsPort = 42000 },
                         };
-                        foreach (HomematicInterface b in Interfaces)
+                        foreach (HomematicInterface iface in Interfaces)
                         {
-                            b.CallbackId = "SOLNOTEC" + handle(CallbackHost) + "_" + owner + "_" + b.Name;   // owner-unique, so a peer driver never deregisters this one
+                            iface.CallbackId = "SOLNOTEC" + handle(CallbackHost) + "_" + owner + "_" + iface.Name;   // owner-unique, so a peer driver never deregisters this one
                             // The XML-RPC helper goes to the host without its web port, on the
                             // Interface's plain or TLS port.
-                            b.cbn(http(useTls ? $"https://{hostOnly}:{b.TlsPort}" : $"http://{hostOnly}:{b.Port}", 15, "text/xml"));
+                            iface.http(http(useTls ? $"https://{hostOnly}:{iface.TlsPort}" : $"http://{hostOnly}:{iface.Port}", 15, "text/xml"));
                             // The XML-RPC ports use basic authentication only when a username is
                             // set, while the JSON API always goes through Session.login.
-                            if (Username != string.Empty) { b.cbn().AddBasicAuthentication(Username, Password); }
+                            if (Username != string.Empty) { iface.http().AddBasicAuthentication(Username, Password); }
                         }
                         // Keeps the full address including any port, unlike the Interface helpers
                         // above.
@@ -656,28 +656,28 @@ namespace SOLNOTEC.Devices
             if (disposing) { return false; }
 
             List<Tuple<HomematicInterface, List<object>>> listed = new List<Tuple<HomematicInterface, List<object>>>();
-            foreach (HomematicInterface b in Interfaces)
+            foreach (HomematicInterface iface in Interfaces)
             {
                 // The Interface's reply is taken as that Interface's device descriptions when it
                 // is a list; null, a fault or any other type means the Interface did not answer.
-                object answer = request(b, "listDevices", System.Array.Empty<object>());
+                object answer = request(iface, "listDevices", System.Array.Empty<object>());
                 HomematicFault fault = answer as HomematicFault;
                 if (fault != null && (fault.Code == 401 || fault.Code == 403))
                 {
                     onInvalidLogin?.Invoke();
-                    onError?.Invoke("Homematic interface " + b.Name + " rejected the login for " + (Username == string.Empty ? "(no username sent)" : Username) + ".");
+                    onError?.Invoke("Homematic interface " + iface.Name + " rejected the login for " + (Username == string.Empty ? "(no username sent)" : Username) + ".");
                     return false;
                 }
                 bool answered = answer is List<object>;
-                onConsole?.Invoke($"list {b.Name} answered = {answered} count = {(answer as List<object>)?.Count}");
+                onConsole?.Invoke($"list {iface.Name} answered = {answered} count = {(answer as List<object>)?.Count}");
                 // An Interface that answered on an earlier attempt but not now ends the attempt
                 // with null, so a retry follows instead of loading a device set without it.
-                if (!answered && b.Listed) { onError?.Invoke("Homematic interface " + b.Name + " no longer answers on " + Address + ", retrying"); return null; }
+                if (!answered && iface.Listed) { onError?.Invoke("Homematic interface " + iface.Name + " no longer answers on " + Address + ", retrying"); return null; }
                 // Present is rechecked on every attempt, while Listed stays true once an Interface
                 // has answered.
-                b.Present = answered;
-                b.Listed |= answered;
-                if (answered) { listed.Add(Tuple.Create(b, (List<object>)answer)); }
+                iface.Present = answered;
+                iface.Listed |= answered;
+                if (answered) { listed.Add(Tuple.Create(iface, (List<object>)answer)); }
             }
             // No answering Interface at all is treated as unreachable, giving the caller the retry
             // path.
@@ -831,7 +831,7 @@ namespace SOLNOTEC.Devices
             // Reads the VALUES paramset of channel 0 and of every channel whose type isRead
             // accepts, one blocking call each, stopping when disposal starts.
             onConsole?.Invoke("valuesFor() - " + device.Address);
-            HomematicInterface iface = Interfaces.FirstOrDefault(b => b.Name == device.Interface);
+            HomematicInterface iface = Interfaces.FirstOrDefault(i => i.Name == device.Interface);
             // A device whose Interface name is not in the current list gets no values.
             if (iface == null) { return; }
 
@@ -959,7 +959,7 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke($"register(host = {CallbackHost}, port = {CallbackPort})");
             if (!isListening || CallbackHost == string.Empty) { return; }
             registered = true;
-            foreach (HomematicInterface b in Interfaces.Where(i => i.Present)) { register(b); }
+            foreach (HomematicInterface iface in Interfaces.Where(i => i.Present)) { register(iface); }
         }
 
         private void register(HomematicInterface iface)
@@ -1012,19 +1012,19 @@ namespace SOLNOTEC.Devices
                 bool alive = false;
                 bool appeared = false;
                 List<HomematicInterface> silent = new List<HomematicInterface>();
-                foreach (HomematicInterface b in Interfaces)
+                foreach (HomematicInterface iface in Interfaces)
                 {
                     // Interfaces absent at the last attempt are only probed; if one now answers
                     // while a present one is alive, a relink lists its devices.
-                    if (!b.Present)
+                    if (!iface.Present)
                     {
-                        appeared |= request(b, "listDevices", System.Array.Empty<object>()) is List<object>;
+                        appeared |= request(iface, "listDevices", System.Array.Empty<object>()) is List<object>;
                         continue;
                     }
 
                     // A null reply means no HTTP answer and leaves alive unchanged for this
                     // Interface.
-                    object reply = request(b, "ping", new object[] { b.CallbackId });
+                    object reply = request(iface, "ping", new object[] { iface.CallbackId });
                     if (reply == null) { continue; }
 
                     alive = true;
@@ -1036,21 +1036,21 @@ namespace SOLNOTEC.Devices
                         if (invalidLogin) { continue; }
                         invalidLogin = true;
                         onInvalidLogin?.Invoke();
-                        onError?.Invoke("Homematic interface " + b.Name + " rejected the login for " + (Username == string.Empty ? "(no username sent)" : Username) + ".");
+                        onError?.Invoke("Homematic interface " + iface.Name + " rejected the login for " + (Username == string.Empty ? "(no username sent)" : Username) + ".");
                         continue;
                     }
                     // Any other fault is taken as ping not being supported, and such an Interface
                     // is left out of the silence check from then on.
-                    if (fault != null && !b.NoPing)
+                    if (fault != null && !iface.NoPing)
                     {
-                        onConsole?.Invoke(string.Format("keepAlive() - {0} does not support ping ({1})", b.Name, reply));
-                        b.NoPing = true;
+                        onConsole?.Invoke(string.Format("keepAlive() - {0} does not support ping ({1})", iface.Name, reply));
+                        iface.NoPing = true;
                     }
 
                     // Example: with Silences at 2 the limit is 180 × 4 = 720 seconds; from 4 on it
                     // stays at 180 × 16 = 2880.
-                    int limit = silentSeconds * (1 << Math.Min(4, b.Silences));
-                    if (registered && !b.NoPing && (DateTime.UtcNow - b.LastHeard).TotalSeconds > limit) { silent.Add(b); }
+                    int limit = silentSeconds * (1 << Math.Min(4, iface.Silences));
+                    if (registered && !iface.NoPing && (DateTime.UtcNow - iface.LastHeard).TotalSeconds > limit) { silent.Add(iface); }
                 }
 
                 // Both operands are evaluated; an Interface appearing while nothing present
@@ -1076,14 +1076,14 @@ namespace SOLNOTEC.Devices
                 // Each silent Interface is re-registered and its window restarted; the second
                 // consecutive silence is reported, and a first silence also schedules a relink.
                 bool first = false;
-                foreach (HomematicInterface b in silent)
+                foreach (HomematicInterface iface in silent)
                 {
-                    onConsole?.Invoke(string.Format("keepAlive() - {0} silent, silences = {1}", b.Name, b.Silences));
-                    b.Silences++;
-                    if (b.Silences == 2) { onError?.Invoke(string.Format("Homematic interface {0} sends no events to {1}:{2}.", b.Name, CallbackHost, CallbackPort)); }
-                    first |= b.Silences == 1;
-                    register(b);
-                    b.LastHeard = DateTime.UtcNow;
+                    onConsole?.Invoke(string.Format("keepAlive() - {0} silent, silences = {1}", iface.Name, iface.Silences));
+                    iface.Silences++;
+                    if (iface.Silences == 2) { onError?.Invoke(string.Format("Homematic interface {0} sends no events to {1}:{2}.", iface.Name, CallbackHost, CallbackPort)); }
+                    first |= iface.Silences == 1;
+                    register(iface);
+                    iface.LastHeard = DateTime.UtcNow;
                 }
                 if (first) { scheduleRelink(); }
 
@@ -1191,7 +1191,7 @@ namespace SOLNOTEC.Devices
             // Any call carrying a known callback id resets the Interface's silence window and
             // count, so keepAlive stops re-registering it.
             onConsole?.Invoke("owner() - " + interfaceId);
-            HomematicInterface host = Interfaces.FirstOrDefault(b => b.CallbackId == interfaceId);
+            HomematicInterface host = Interfaces.FirstOrDefault(i => i.CallbackId == interfaceId);
 
             if (host == null) { return null; }
             host.LastHeard = DateTime.UtcNow;
@@ -1298,7 +1298,7 @@ namespace SOLNOTEC.Devices
             // devices for notify or deleted.
             lock (byAddress) { byAddress.Clear(); foreach (KeyValuePair<string, List<IHomematicDevice>> slot in grouped) { byAddress[slot.Key] = slot.Value; } }
             List<IHomematicDevice> now = deviceList();
-            foreach (IHomematicDevice device in now.Where(b => !live.Contains(b.DeviceId))) { onConsole?.Invoke("assemble() - device " + device.DeviceId + " no longer present"); device.Device.isAvailable = false; onUpdate?.Invoke(device.Device); }
+            foreach (IHomematicDevice device in now.Where(d => !live.Contains(d.DeviceId))) { onConsole?.Invoke("assemble() - device " + device.DeviceId + " no longer present"); device.Device.isAvailable = false; onUpdate?.Invoke(device.Device); }
             if (added) { onEnd?.Invoke(); }
         }
 
@@ -1335,7 +1335,7 @@ namespace SOLNOTEC.Devices
             // The Interface is chosen by the device's Interface name at enqueue time; unknown
             // Interfaces and an unlinked driver drop the request without a report.
             onConsole?.Invoke($"setValue(device.DeviceId = {device?.DeviceId}, address = {address}, key = {key}, value = {value})");
-            HomematicInterface iface = Interfaces.FirstOrDefault(b => b.Name == device?.Interface);
+            HomematicInterface iface = Interfaces.FirstOrDefault(i => i.Name == device?.Interface);
             if (iface == null) { return; }
             PCQueue<SetRequest> worker = setQueue;
             if (worker == null) { return; }
@@ -1354,7 +1354,7 @@ namespace SOLNOTEC.Devices
             // A null values map is dropped like an unknown Interface; the whole map is written in
             // one putParamset call on the VALUES set.
             onConsole?.Invoke($"putParamset(device.DeviceId = {device?.DeviceId}, address = {address}, values = {values?.Count})");
-            HomematicInterface iface = Interfaces.FirstOrDefault(b => b.Name == device?.Interface);
+            HomematicInterface iface = Interfaces.FirstOrDefault(i => i.Name == device?.Interface);
             if (iface == null || values == null) { return; }
             PCQueue<SetRequest> worker = setQueue;
             if (worker == null) { return; }

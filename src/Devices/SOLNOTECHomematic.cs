@@ -160,7 +160,7 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Reset to retrySeconds by each Link and doubled by armRetry after every arm.
         /// </summary>
-        private int retryDelay = 60;  // grows to retryMaximum
+        private int retryDelay = retrySeconds;  // grows to retryMaximum
 
         // Optional login. Leave the username empty for an open Interface.
         public string Username { get; private set; } = string.Empty;
@@ -340,8 +340,8 @@ namespace SOLNOTEC.Devices
         // The web API is served under /homematic/.
         private string url(string host, bool tls)
         {
-            if (!tls) { return "http://" + host + "/homematic/"; }
-            else { return "https://" + host + "/homematic/"; }
+            if (!tls) { return "http://" + host + cPath; }
+            else { return "https://" + host + cPath; }
         }
 
         // Blocking XML-RPC call against one Interface.
@@ -454,14 +454,14 @@ namespace SOLNOTEC.Devices
             try
             {
                 host = (host ?? string.Empty).Trim();
-                if (host == string.Empty) { bool? none = null; return none; }
+                if (host == string.Empty) { return null; }
 
                 using (HttpLib api = http(url(host, useTls), checkSeconds, "application/json"))
                 {
                     string id = login(api, username ?? string.Empty, password ?? string.Empty);
                     // login returns null both for no reply and for errors that do not look like
                     // refused credentials.
-                    if (id == null) { bool? none = null; return none; }    // no reply - unreachable
+                    if (id == null) { return null; }    // no reply - unreachable
                     if (id == string.Empty) { return false; }              // reachable, credentials rejected
                     logout(api, id); return true;
                 }
@@ -660,7 +660,7 @@ namespace SOLNOTEC.Devices
             {
                 // The Interface's reply is taken as that Interface's device descriptions when it
                 // is a list; null, a fault or any other type means the Interface did not answer.
-                object answer = request(iface, "listDevices", System.Array.Empty<object>());
+                object answer = request(iface, "listDevices", Array.Empty<object>());
                 HomematicFault fault = answer as HomematicFault;
                 if (fault != null && (fault.Code == 401 || fault.Code == 403))
                 {
@@ -772,21 +772,21 @@ namespace SOLNOTEC.Devices
 
         // Builds the device states of one Interface from its device descriptions: entries without a parent are
         // devices, entries with a parent are their channels.
-        private List<HomematicState> deviceState(HomematicInterface iface, List<object> types, Dictionary<string, string> translated)
+        private List<HomematicState> deviceState(HomematicInterface iface, List<object> descriptions, Dictionary<string, string> names)
         {
             // Two passes so a channel listed before its parent still finds it; channels whose
             // parent is not a device of this Interface are dropped.
-            onConsole?.Invoke($"deviceState(iface.Name = {iface.Name}, count = {types.Count})");
+            onConsole?.Invoke($"deviceState(iface.Name = {iface.Name}, count = {descriptions.Count})");
             Dictionary<string, HomematicState> grouped = new Dictionary<string, HomematicState>();
-            List<Dictionary<string, object>> each = types.OfType<Dictionary<string, object>>().ToList();
+            List<Dictionary<string, object>> each = descriptions.OfType<Dictionary<string, object>>().ToList();
             foreach (Dictionary<string, object> entry in each)
             {
-                string address = condition(entry, "ADDRESS");
-                if (address == string.Empty || condition(entry, "PARENT") != string.Empty) { continue; }
+                string address = memberText(entry, "ADDRESS");
+                if (address == string.Empty || memberText(entry, "PARENT") != string.Empty) { continue; }
 
                 string name;
-                translated.TryGetValue(address, out name);
-                HomematicState state = new HomematicState { Address = address, Interface = iface.Name, Type = condition(entry, "TYPE"), Firmware = condition(entry, "FIRMWARE") };
+                names.TryGetValue(address, out name);
+                HomematicState state = new HomematicState { Address = address, Interface = iface.Name, Type = memberText(entry, "TYPE"), Firmware = memberText(entry, "FIRMWARE") };
                 state.Version = (int)HomematicXmlRpc.toDouble(entry.ContainsKey("VERSION") ? entry["VERSION"] : null).GetValueOrDefault();
                 state.Name = name ?? string.Empty;
                 grouped[address] = state;
@@ -794,16 +794,16 @@ namespace SOLNOTEC.Devices
 
             foreach (Dictionary<string, object> entry in each)
             {
-                string owner = condition(entry, "PARENT");
+                string owner = memberText(entry, "PARENT");
                 HomematicState device;
                 if (owner == string.Empty || !grouped.TryGetValue(owner, out device)) { continue; }
 
-                string address = condition(entry, "ADDRESS");
+                string address = memberText(entry, "ADDRESS");
                 double? index = HomematicXmlRpc.toDouble(entry.ContainsKey("INDEX") ? entry["INDEX"] : null);
                 string name;
-                translated.TryGetValue(address, out name);
+                names.TryGetValue(address, out name);
                 // A missing INDEX gives -1, and such channels are not stored.
-                HomematicChannel channel = new HomematicChannel { Address = address, Index = (int)index.GetValueOrDefault(-1d), Type = condition(entry, "TYPE") };
+                HomematicChannel channel = new HomematicChannel { Address = address, Index = (int)index.GetValueOrDefault(-1d), Type = memberText(entry, "TYPE") };
                 channel.Name = name ?? string.Empty;
                 channel.Version = (int)HomematicXmlRpc.toDouble(entry.ContainsKey("VERSION") ? entry["VERSION"] : null).GetValueOrDefault();
 
@@ -816,12 +816,12 @@ namespace SOLNOTEC.Devices
         }
 
         // String form of one description member, an absent or null member being empty.
-        private static string condition(Dictionary<string, object> types, string member)
+        private static string memberText(Dictionary<string, object> entry, string member)
         {
             // Keeps callers free of null checks: a missing key and a null value both read as
             // string.Empty.
             object value;
-            if (!types.TryGetValue(member, out value) || value == null) { return string.Empty; }
+            if (!entry.TryGetValue(member, out value) || value == null) { return string.Empty; }
             return value.ToString();
         }
 
@@ -1018,7 +1018,7 @@ namespace SOLNOTEC.Devices
                     // while a present one is alive, a relink lists its devices.
                     if (!iface.Present)
                     {
-                        appeared |= request(iface, "listDevices", System.Array.Empty<object>()) is List<object>;
+                        appeared |= request(iface, "listDevices", Array.Empty<object>()) is List<object>;
                         continue;
                     }
 
@@ -1215,34 +1215,34 @@ namespace SOLNOTEC.Devices
         }
 
         // Stores one datapoint on its channel and updates the devices built on it; a button press goes to the button device.
-        private void notify(DatapointEvent periodic)
+        private void notify(DatapointEvent datapoint)
         {
             // owner runs first so even ignored events reset the Interface's silence tracking.
-            onConsole?.Invoke($"notify(interfaceId = {periodic.interfaceId()}, address = {periodic.address()}, key = {periodic.key()}, value = {periodic.value()})");
+            onConsole?.Invoke($"notify(interfaceId = {datapoint.interfaceId()}, address = {datapoint.address()}, key = {datapoint.key()}, value = {datapoint.value()})");
             try
             {
-                owner(periodic.interfaceId());
+                owner(datapoint.interfaceId());
 
-                if (periodic.address() == "UNREACH") { return; }
+                if (datapoint.address() == "UNREACH") { return; }
 
                 HomematicChannel channel;
-                lock (channelMap) { channelMap.TryGetValue(periodic.address(), out channel); }
+                lock (channelMap) { channelMap.TryGetValue(datapoint.address(), out channel); }
                 // Events for channels not in channelMap are dropped.
                 if (channel == null) { return; }
 
-                channel.@set(periodic.key(), periodic.value());
+                channel.set(datapoint.key(), datapoint.value());
 
                 HomematicButtons buttons;
                 // The device address is the part before the first ':', for example "ABC123:1"
                 // gives "ABC123".
-                string device_ = periodic.address().Split(':')[0];
-                foreach (IHomematicDevice device in devicesAt(device_))
+                string deviceAddress = datapoint.address().Split(':')[0];
+                foreach (IHomematicDevice device in devicesAt(deviceAddress))
                 {
                     buttons = device as HomematicButtons;
                     // A PRESS_ key on a button device fires pressed unless the value reads as
                     // false, so a null from toBool also counts as a press; every other device is
                     // updated and reported.
-                    if (buttons != null && periodic.key().StartsWith("PRESS_")) { if (HomematicXmlRpc.toBool(periodic.value()) != false) { buttons.pressed(channel, periodic.key()); } }
+                    if (buttons != null && datapoint.key().StartsWith("PRESS_")) { if (HomematicXmlRpc.toBool(datapoint.value()) != false) { buttons.pressed(channel, datapoint.key()); } }
                     else { device.update(); onUpdate?.Invoke(device.Device); }
                 }
             }
@@ -1427,7 +1427,7 @@ namespace SOLNOTEC.Devices
         {
             // Reads the entry's ADDRESS member, so an entry without one is looked up under the
             // empty string.
-            return unknown(condition(entry, "ADDRESS"));
+            return unknown(memberText(entry, "ADDRESS"));
         }
     }
 }

@@ -27,7 +27,7 @@ namespace SOLNOTEC.Devices
                     {
                         object parameters;
                         call.TryGetValue("params", out parameters);
-                        results.Add(new List<object> { handleCall(condition(call, "methodName"), parameters as List<object> ?? new List<object>()) });
+                        results.Add(new List<object> { handleCall(memberText(call, "methodName"), parameters as List<object> ?? new List<object>()) });
                     }
                     return results;
 

@@ -23,17 +23,17 @@ namespace SOLNOTEC.Devices
         private SOLNOTECHomematic homematicOwner;
         public SOLNOTECHomematic Owner => homematicOwner;
 
-        private void assign(SOLNOTECHomematic b)
+        private void assign(SOLNOTECHomematic owner)
         {
-            homematicOwner = b;
+            homematicOwner = owner;
         }
 
         private HomematicState homematicState;
         public HomematicState State => homematicState;
 
-        private void assign(HomematicState b)
+        private void assign(HomematicState state)
         {
-            homematicState = b;
+            homematicState = state;
         }
 
         public BaseClass.SOLNOTECBaseDevice Device => this;
@@ -46,9 +46,9 @@ namespace SOLNOTEC.Devices
         private List<HomematicChannel> keyChannels;
         public List<HomematicChannel> Keys => keyChannels;
 
-        private void assign(List<HomematicChannel> b)
+        private void assign(List<HomematicChannel> keys)
         {
-            keyChannels = b;
+            keyChannels = keys;
         }
 
         // when each key last sent a long press - repeats within a second are dropped
@@ -91,7 +91,7 @@ namespace SOLNOTEC.Devices
         public List<string> Names()
         {
             onConsole?.Invoke(string.Format("HomematicButtons.Names() ID = {0} Keys = {1}", ID, Keys.Count));
-            List<string> v = new List<string>();
+            List<string> names = new List<string>();
             for (int i = 0; i < Keys.Count; i++)
             {
                 HomematicChannel c = Keys[i];
@@ -99,10 +99,10 @@ namespace SOLNOTEC.Devices
                 // no name, a default channel name or the device's own name gets a numbered one
                 if (name == string.Empty || name.EndsWith(string.Format(":{0}", c.Index)) || name == State.Name) name = string.Format("Button {0}", i + 1);
 
-                v.Add(name);
-                v.Add(name + " LED");
+                names.Add(name);
+                names.Add(name + " LED");
             }
-            return v;
+            return names;
         }
 
         // buttons report only as they are pressed
@@ -117,14 +117,14 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke("HomematicButtons.pressed() ID = " + ID + " " + key.Address + " " + press);
             // Keys are matched by address, and a press from a channel outside this panel is
             // ignored.
-            int key0 = Keys.FindIndex(c => c.Address == key.Address);
-            if (key0 < 0) return;
+            int position = Keys.FindIndex(c => c.Address == key.Address);
+            if (position < 0) return;
             DateTime t = DateTime.UtcNow;
 
             if (press == "PRESS_LONG_RELEASE")
             {
                 // Clearing the record lets the next long press on this key fire at once.
-                lastLongPress.Remove(key0);
+                lastLongPress.Remove(position);
                 return;
             }
 
@@ -134,21 +134,21 @@ namespace SOLNOTEC.Devices
                 // Every repeat updates the time stamp, so a key that keeps repeating less than a
                 // second apart fires only once. Example: PRESS_LONG at 0.0 s fires, PRESS_CONT at 0.6 s
                 // is dropped, and PRESS_CONT at 1.8 s fires again.
-                bool repeated = lastLongPress.TryGetValue(key0, out DateTime last) && (t - last).TotalSeconds < 1;
-                lastLongPress[key0] = t;
+                bool repeated = lastLongPress.TryGetValue(position, out DateTime last) && (t - last).TotalSeconds < 1;
+                lastLongPress[position] = t;
                 if (repeated) return;
                 press = "ON";
             }
             // Any other press value, after PRESS_LONG_RELEASE has been handled, is dropped.
             if (press != "PRESS_SHORT" && press != "ON") return;
             // Example: a long press on the key at position 2 gives entry 5.
-            int key1 = key0 * 2 + (press == "ON" ? 1 : 0);
+            int entry = position * 2 + (press == "ON" ? 1 : 0);
 
             // the echo of our own setPress is no press
-            if (key1 == ownPressIndex && (DateTime.UtcNow - ownPressTime).TotalSeconds < 5) { ownPressIndex = -1; return; }
+            if (entry == ownPressIndex && (DateTime.UtcNow - ownPressTime).TotalSeconds < 5) { ownPressIndex = -1; return; }
             // Only the first matching echo is swallowed because the match resets ownPressIndex, so
             // a real press on the same entry after that is reported.
-            onPressed?.Invoke(this, key1);
+            onPressed?.Invoke(this, entry);
         }
 
         public override void setPress(int index, string[] values)

@@ -13,33 +13,33 @@ namespace SOLNOTEC.Devices
         private SOLNOTECHomematic homematicOwner;
         public SOLNOTECHomematic Owner => homematicOwner;
 
-        private void assign(SOLNOTECHomematic b)
+        private void assign(SOLNOTECHomematic owner)
         {
-            homematicOwner = b;
+            homematicOwner = owner;
         }
 
         private HomematicState homematicState;
         public HomematicState State => homematicState;
 
-        private void assign(HomematicState b)
+        private void assign(HomematicState state)
         {
-            homematicState = b;
+            homematicState = state;
         }
 
         private HomematicChannel homematicChannel;
         public HomematicChannel Channel => homematicChannel;
 
-        private void assign(HomematicChannel b)
+        private void assign(HomematicChannel channel)
         {
-            homematicChannel = b;
+            homematicChannel = channel;
         }
 
         private HomematicChannel receiverChannel;
         public HomematicChannel Receiver => receiverChannel;
 
-        private void assignReceiver(HomematicChannel b)
+        private void assignReceiver(HomematicChannel receiver)
         {
-            receiverChannel = b;
+            receiverChannel = receiver;
         }
 
         public BaseClass.SOLNOTECBaseDevice Device => this;
@@ -96,12 +96,12 @@ namespace SOLNOTEC.Devices
             if (hasTilt && t.HasValue) tilt = HomematicDevice.unit(t);
 
             // the direction the device reports, else closed or opened by its position
-            int a = (int)(Channel.getDouble("DIRECTION") ?? Channel.getDouble("ACTIVITY_STATE") ?? 0);
-            // A direction of 1 means opening and 2 means closing. If both values are missing, a
-            // becomes 0 and the state follows the position: for example, LEVEL 0.4 gives opened,
+            int direction = (int)(Channel.getDouble("DIRECTION") ?? Channel.getDouble("ACTIVITY_STATE") ?? 0);
+            // A direction of 1 means opening and 2 means closing. If both values are missing, the
+            // direction becomes 0 and the state follows the position: for example, LEVEL 0.4 gives opened,
             // and 0 gives closed.
-            if (a == 1) state = SOLNOTEC.BaseClass.SOLNOTECMoveState.opening;
-            else if (a == 2) state = SOLNOTEC.BaseClass.SOLNOTECMoveState.closing;
+            if (direction == 1) state = SOLNOTEC.BaseClass.SOLNOTECMoveState.opening;
+            else if (direction == 2) state = SOLNOTEC.BaseClass.SOLNOTECMoveState.closing;
             else if (position <= 0) state = SOLNOTEC.BaseClass.SOLNOTECMoveState.closed;
             else state = SOLNOTEC.BaseClass.SOLNOTECMoveState.opened;
             // isOn is true only while the cover is closed or closing.

@@ -28,7 +28,7 @@ namespace SOLNOTEC.Devices
 
         public static readonly HashSet<string> Switches = new HashSet<string> { "SWITCH", "KEY" };
         public static readonly HashSet<string> Dimmers = new HashSet<string> { "DIMMER", "DIMMER_MESSAGING", "DIMM", "DIMM_MESSAGING" };
-        public static readonly HashSet<string> Covers = new HashSet<string> { "BLIND", "BLIND", "KEYMATIC", "WINMATIC" };
+        public static readonly HashSet<string> Covers = new HashSet<string> { "BLIND", "KEYMATIC", "WINMATIC" };
         public static readonly HashSet<string> Thermostats = new HashSet<string> { "HEATING_CLIMATECONTROL_TRANSCEIVER", "FULLMATIC", "THERMOSTAT_TRANSCEIVER" };
         public static readonly HashSet<string> Contacts = new HashSet<string> { "SHUTTER_CONTACT_TRANSCEIVER", "SHUTTER_CONTACT_RECEIVER", "DOOR_SEN_TRANSCEIVER", "DOORLOCK_SENSOR" };
         public static readonly HashSet<string> Motions = new HashSet<string> { "MOTIONDETECTOR_TRANSCEIVER", "MOTIONDETECTOR_MESSAGING", "MOT_SENSOR" };
@@ -99,12 +99,12 @@ namespace SOLNOTEC.Devices
         }
 
         // the channel that takes the commands, where the type has one
-        private static HomematicChannel target(HomematicState b, HomematicChannel c)
+        private static HomematicChannel target(HomematicState state, HomematicChannel c)
         {
             // If the type has a receiver, next looks up a channel of that receiver type, and the
             // channel itself is used when none is found. Types without a receiver always use their
             // own channel.
-            return Receivers.TryGetValue(c.Type, out string t) ? b.next(c, t) ?? c : c;
+            return Receivers.TryGetValue(c.Type, out string t) ? state.next(c, t) ?? c : c;
         }
 
         public static void establish(BaseClass.SOLNOTECBaseDevice device, SOLNOTECHomematic owner, HomematicState state, HomematicChannel channel, string name)

@@ -27,7 +27,7 @@ namespace SOLNOTEC.Devices
 		/// returns to that level. It starts at 1, so a light that has not yet reported a positive
 		/// level turns on at 1.
 		/// </summary>
-		private double lightOn = 1;
+		private double onLevel = 1;
 
 		public HomematicLight(
 			SOLNOTECHomematic owner,
@@ -51,7 +51,7 @@ namespace SOLNOTEC.Devices
 			cct.min = 2000;
 			cct.max = 6500;
 			// A light without colour is put in CCT mode even if it also lacks COLOR_TEMPERATURE.
-			if (!(isColor)) Mode = SOLNOTECLightMode.cct;
+			if (!isColor) Mode = SOLNOTECLightMode.cct;
 
 			// The first values are read before isInitialized is set to true.
 			update();
@@ -89,37 +89,37 @@ namespace SOLNOTEC.Devices
 			onConsole?.Invoke("HomematicLight.update:" + ID);
 			HomematicDevice.available(this);
 
-			double? I = Channel.getDouble("LEVEL");
-			if (I.HasValue)
+			double? level = Channel.getDouble("LEVEL");
+			if (level.HasValue)
 			{
-				this.I = HomematicDevice.unit(I);
-				isOn = (this.I > 0);
-				if (this.I > 0) lightOn = this.I;
+				I = HomematicDevice.unit(level);
+				isOn = I > 0;
+				if (I > 0) onLevel = I;
 			}
 
 			// Each colour parameter comes from the main channel when it has that parameter, and
 			// from the receiver otherwise.
-			HomematicChannel hch = (Channel.has("COLOR") ? Channel : Receiver);
-			double? S_C = hch.getDouble("COLOR");
-			hch = (Channel.has("SATURATION") ? Channel : Receiver);
-			double? S_S = hch.getDouble("SATURATION");
+			HomematicChannel source = Channel.has("COLOR") ? Channel : Receiver;
+			double? color = source.getDouble("COLOR");
+			source = Channel.has("SATURATION") ? Channel : Receiver;
+			double? saturation = source.getDouble("SATURATION");
 			// H and S change only when both COLOR and SATURATION have values.
-			if (isColor && S_C != null && S_S != null)
+			if (isColor && color != null && saturation != null)
 			{
 				// COLOR is divided by 360 and clamped to the range 0 to 1, so 180 gives 0.5 and
 				// 400 gives 1.
-				H = Math.Max(0, Math.Min(1, (S_C.Value / 360D)));
-				S = HomematicDevice.unit(S_S);
+				H = Math.Max(0, Math.Min(1, color.Value / 360D));
+				S = HomematicDevice.unit(saturation);
 			}
 
-			hch = (Channel.has("COLOR_TEMPERATURE") ? Channel : Receiver);
-			double? T = hch.getDouble("COLOR_TEMPERATURE");
-			if (isCCT && T != null && T > 0)
+			source = Channel.has("COLOR_TEMPERATURE") ? Channel : Receiver;
+			double? temperature = source.getDouble("COLOR_TEMPERATURE");
+			if (isCCT && temperature != null && temperature > 0)
 			{
 				// On a colour light, a saturation above 0 means the reported colour temperature is
 				// ignored. It is taken when saturation is 0 or missing, and 2700.6 becomes 2701.
-				if (!isColor || (S_S ?? 0) <= 0)
-					this.T = (int)(Math.Round(T.Value));
+				if (!isColor || (saturation ?? 0) <= 0)
+					T = (int)Math.Round(temperature.Value);
 			}
 		}
 
@@ -132,7 +132,7 @@ namespace SOLNOTEC.Devices
 		public override void setOn()
 		{
 			onConsole?.Invoke("HomematicLight.setOn:" + ID);
-			setLevel(lightOn > 0 ? lightOn : 1);
+			setLevel(onLevel > 0 ? onLevel : 1);
 		}
 
 		public override void setOff()
@@ -165,7 +165,7 @@ namespace SOLNOTEC.Devices
 			onConsole?.Invoke(
 				"HomematicLight.setTV:" + ID + ":" + T + ":" + I);
 			// A light without CCT falls back to a write of the level alone.
-			if (!(isCCT))
+			if (!isCCT)
 			{
 				setI();
 				return;
@@ -193,7 +193,7 @@ namespace SOLNOTEC.Devices
 			onConsole?.Invoke(
 				"HomematicLight.setHSV:" + ID + ":" + H + ":" + S + ":" + I);
 			// A light without colour falls back to a write of the level alone.
-			if (!(isColor))
+			if (!isColor)
 			{
 				setI();
 				return;

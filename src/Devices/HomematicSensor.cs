@@ -43,7 +43,7 @@ namespace SOLNOTEC.Devices
 			// differs from the device name. A meter channel without one gets '(sensor)' appended
 			// to the name from nameOf.
 			bool
-				ismeter = HomematicDevice.Meters.Contains(channel.Type),
+				isMeter = HomematicDevice.Meters.Contains(channel.Type),
 				customName =
 					(channel.Name ?? "").Trim() != string.Empty &&
 					!channel.Name.EndsWith(":" + channel.Index) &&
@@ -51,7 +51,7 @@ namespace SOLNOTEC.Devices
 			string prefix = state.nameOf(channel, several);
 			HomematicDevice.establish(
 				this, owner, state, channel,
-				ismeter && !(customName) ? prefix + "(sensor)" : prefix);
+				isMeter && !customName ? prefix + "(sensor)" : prefix);
 
 			hasTransition = false;
 			isCelsius = true;
@@ -104,7 +104,7 @@ namespace SOLNOTEC.Devices
 					// A boolean STATE is inverted. A non-boolean STATE sets isOn when it converts
 					// to 0 or fails to convert, so both false and 0 give isOn true.
 					if (state is bool stateB)
-						isOn = !(stateB);
+						isOn = !stateB;
 					else if (state != null)
 						isOn = (HomematicXmlRpc.toDouble(state) ?? 0) == 0;
 					break;
@@ -137,29 +137,29 @@ namespace SOLNOTEC.Devices
 			// value it already had.
 			this.state = isOn ? SOLNOTECMoveState.high : SOLNOTECMoveState.low;
 
-			double? T_T = Channel.getDouble("ACTUAL_TEMPERATURE");
+			double? actual = Channel.getDouble("ACTUAL_TEMPERATURE");
 			// ACTUAL_TEMPERATURE is preferred, and TEMPERATURE is read only when it is missing.
-			double? T_W = T_T != null ? T_T : Channel.getDouble("TEMPERATURE");
-			if (hasTemperature && T_W != null) temperature = T_W.Value;
-			double? H_W = Channel.getDouble("HUMIDITY");
+			double? measured = actual != null ? actual : Channel.getDouble("TEMPERATURE");
+			if (hasTemperature && measured != null) temperature = measured.Value;
+			double? humidityReading = Channel.getDouble("HUMIDITY");
 			// Humidity and illumination are rounded to whole numbers, so 45.6 becomes 46.
-			if (hasHumidity && H_W != null) humidity = (long)Math.Round(H_W.Value);
-			double? L_W = Channel.getDouble("ILLUMINATION");
-			if (hasLightLevel && L_W != null) lightLevel = (long)Math.Round(L_W.Value);
+			if (hasHumidity && humidityReading != null) humidity = (long)Math.Round(humidityReading.Value);
+			double? illumination = Channel.getDouble("ILLUMINATION");
+			if (hasLightLevel && illumination != null) lightLevel = (long)Math.Round(illumination.Value);
 
-			double? P_POWER = Channel.getDouble("POWER");
+			double? power = Channel.getDouble("POWER");
 			// These meter values are stored whenever the channel reports them; the powerMeter
 			// has-flags are not consulted here.
-			if (P_POWER != null) powerMeter.power = P_POWER.Value;
-			double? P_ENERGY = Channel.getDouble("ENERGY_COUNTER");
+			if (power != null) powerMeter.power = power.Value;
+			double? energy = Channel.getDouble("ENERGY_COUNTER");
 			// For example, an ENERGY_COUNTER of 2500 is stored as 2.5.
-			if (P_ENERGY != null) powerMeter.energy = P_ENERGY.Value / 1000D; // Wh to kWh
-			double? P_CURRENT = Channel.getDouble("CURRENT");
-			if (P_CURRENT != null) powerMeter.amperage = P_CURRENT.Value / 1000D; // mA to A
-			double? P_VOLTAGE = Channel.getDouble("VOLTAGE");
-			if (P_VOLTAGE != null) powerMeter.voltage = P_VOLTAGE.Value;
-			double? P_FREQUENCY = Channel.getDouble("FREQUENCY");
-			if (P_FREQUENCY != null) powerMeter.frequency = P_FREQUENCY.Value;
+			if (energy != null) powerMeter.energy = energy.Value / 1000D; // Wh to kWh
+			double? current = Channel.getDouble("CURRENT");
+			if (current != null) powerMeter.amperage = current.Value / 1000D; // mA to A
+			double? voltage = Channel.getDouble("VOLTAGE");
+			if (voltage != null) powerMeter.voltage = voltage.Value;
+			double? frequency = Channel.getDouble("FREQUENCY");
+			if (frequency != null) powerMeter.frequency = frequency.Value;
 		}
 	}
 }

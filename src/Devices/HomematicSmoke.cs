@@ -63,8 +63,8 @@ namespace SOLNOTEC.Devices
 			double? state = Channel.getDouble("SMOKE_DETECTOR_ALARM_STATUS");
 			if (state != null)
 				isOn = state.Value == 1 || state.Value == 3;
-			else if (Channel.getBool("STATE") is bool command)
-				isOn = command;
+			else if (Channel.getBool("STATE") is bool alarm)
+				isOn = alarm;
 			// When neither parameter is present, isOn keeps its earlier value, but state is still
 			// set from it.
 			this.state = isOn ? SOLNOTECMoveState.high : SOLNOTECMoveState.low;

@@ -88,7 +88,7 @@ namespace SOLNOTEC.Devices
 			// when that channel's type matches, and null otherwise.
 			HomematicChannel next = channel(c.Index + 1);
 			return next != null &&
-				(next.Type) == type ? next : null;
+				next.Type == type ? next : null;
 		}
 
 		/// <summary>
@@ -105,13 +105,13 @@ namespace SOLNOTEC.Devices
 			// A channel's own name is used unless it is blank, ends in ':index' or equals the
 			// device name.
 			if (cname != string.Empty &&
-				!(cname.EndsWith(":" + c.Index)) &&
+				!cname.EndsWith(":" + c.Index) &&
 				cname != Name) return cname;
 			string sname = (Name ?? string.Empty).Trim();
 			// For example, a device named Hall with several true and channel 2 unnamed gives
 			// 'Hall(2)'. Without a device name, Type@Address is used instead.
 			if (sname == string.Empty) sname = Type + "@" + Address;
-			if (!(several)) return sname;
+			if (!several) return sname;
 			return sname + "(" + c.Index + ")";
 		}
 	}

@@ -227,14 +227,14 @@ namespace SOLNOTEC.Devices
 							// Parsed as a long. For example, "3000000000" is beyond int range and
 							// returns the double 3000000000.0, "42" returns the int 42, and
 							// unreadable text returns 0.
-							return long.TryParse( text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var i ) ? (object) ( i > int.MaxValue || i < int.MinValue ? (object) (double) i : (int) i ) : (object) 0;
+							return long.TryParse( text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var i ) ? ( i > int.MaxValue || i < int.MinValue ? (object) (double) i : (int) i ) : 0;
 
 						case "boolean":
 							// Only "1" or "true", in any letter case, count as true.
 							return text.Trim() == "1" || text.Trim().Equals( "true", StringComparison.OrdinalIgnoreCase );
 
 						case "double":
-							return double.TryParse( text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var d ) ? (object) d : 0.0;
+							return double.TryParse( text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var d ) ? d : 0.0;
 
 						case "nil":
 							return null;

@@ -8,16 +8,16 @@ namespace SOLNOTEC.SDK.Platform
 {
     public class SOLNOTECRelayAsLight : SOLNOTEC.BaseClass.SOLNOTECLightDevice
     {
-        public SOLNOTEC.BaseClass.SOLNOTECRelayDevice Relay {get {return _sensor;}}
+        public SOLNOTEC.BaseClass.SOLNOTECRelayDevice Relay {get {return _relay;}}
         /// <summary>
         /// The wrapped relay, set only by the constructor and returned by Relay.
         /// </summary>
-        private SOLNOTEC.BaseClass.SOLNOTECRelayDevice _sensor;
-        private void set_Sensor(SOLNOTEC.BaseClass.SOLNOTECRelayDevice value) {_sensor = value;}
+        private SOLNOTEC.BaseClass.SOLNOTECRelayDevice _relay;
+        private void set_relay(SOLNOTEC.BaseClass.SOLNOTECRelayDevice value) {_relay = value;}
 
         public SOLNOTECRelayAsLight(BaseClass.SOLNOTECRelayDevice relay)
         {
-            set_Sensor(relay);
+            set_relay(relay);
 
             ID = relay.ID; 
             Name = relay.Name; 

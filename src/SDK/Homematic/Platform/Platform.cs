@@ -187,7 +187,7 @@ namespace SOLNOTEC.SDK.Homematic.Platform
 
                 // A unit that answered only over TLS is reported against the TLS options, and only
                 // on Step1, instead of against the address.
-                if (id == @"Step1")
+                if (id == cFirstStep)
                     invalidOption(@"TLSEnable", @"TLSPort");
                 return;
             }

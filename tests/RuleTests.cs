@@ -1,5 +1,5 @@
 /*
- * The rules, branches and error paths the jobs rest on.
+ * The rules, branches and error paths the features rest on.
  */
 using System.Collections.Generic;
 using System.Linq;

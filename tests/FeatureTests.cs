@@ -1,5 +1,5 @@
 /*
- * One test a job, each against the CCU stand-in through the platform as the controller creates it.
+ * One test for each feature, each against the CCU stand-in through the platform as the controller creates it.
  */
 using System.IO;
 using System.Linq;
@@ -14,7 +14,7 @@ using Xunit;
 namespace Tests
 {
     [Collection("ports")]
-    public class JobTests
+    public class FeatureTests
     {
         [Fact]
         public void Settings_are_declared()

@@ -17,7 +17,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using HttpLib = SOLNOTEC.Support.SOLNOTECHttp;
 
 namespace SOLNOTEC.Devices
 {
@@ -63,7 +62,7 @@ namespace SOLNOTEC.Devices
         public const int programTicks = 10;           // keep-alive ticks between program refreshes
 
         // Owned transports shared by every Link.
-        private HttpLib callApi;
+        private SOLNOTECHttp callApi;
         /// <summary>
         /// Listener receiving the Interfaces' XML-RPC calls; set by ensureCallback, cleared by
         /// unlink or by Dispose when the gate is busy.
@@ -283,7 +282,7 @@ namespace SOLNOTEC.Devices
             SOLNOTECHttpCws cws = callback;
             PCQueue<SetRequest> setWorker = setQueue;
             PCQueue<DatapointEvent> eventWorker = eventQueue;
-            HttpLib api = callApi;
+            SOLNOTECHttp api = callApi;
             retryTimer = null;
             keepTimer = null;
             relinkTimer = null;
@@ -323,12 +322,12 @@ namespace SOLNOTEC.Devices
         }
 
         // Builds an HTTP helper for one host using the shared console and exception callbacks.
-        private HttpLib http(string host, int timeout, string contentType)
+        private SOLNOTECHttp http(string host, int timeout, string contentType)
         {
             onConsole?.Invoke($"http(host = {host}, timeout = {timeout})");
             // Each helper carries the driver's own console and exception callbacks; the caller
             // owns and disposes it.
-            HttpLib api = new HttpLib(false, true) { onConsole = onConsole, onException = onException };
+            SOLNOTECHttp api = new SOLNOTECHttp(false, true) { onConsole = onConsole, onException = onException };
             api.Link(host, timeout, contentType);
             return api;
         }
@@ -351,7 +350,7 @@ namespace SOLNOTEC.Devices
             // 401 or 403 becomes a HomematicFault with that code; anything else is the parsed
             // XML-RPC reply.
             onConsole?.Invoke($"request(iface.Name = {iface?.Name}, method = {method})");
-            HttpLib api = iface?.http();
+            SOLNOTECHttp api = iface?.http();
             if (api == null) { return null; }
 
             try
@@ -372,7 +371,7 @@ namespace SOLNOTEC.Devices
         }
 
         // Blocking JSON-RPC call against the web API.
-        private JToken request(HttpLib api, string method, JObject parameters, out bool answered, out string error)
+        private JToken request(SOLNOTECHttp api, string method, JObject parameters, out bool answered, out string error)
         {
             // Returns the result member, or null with error set to the server's message; answered
             // tells callers whether any HTTP reply arrived, which login uses to tell unreachable
@@ -401,7 +400,7 @@ namespace SOLNOTEC.Devices
         }
 
         // Session.login; returns the fresh session id, empty when the credentials are refused, null when unreachable.
-        private string login(HttpLib api, string username, string password)
+        private string login(SOLNOTECHttp api, string username, string password)
         {
             // Three outcomes: a non-empty session id; string.Empty when the server answered with
             // an error that rejected reads as refused credentials; null for no reply or any other
@@ -431,7 +430,7 @@ namespace SOLNOTEC.Devices
         }
 
         // Session.logout, best-effort, so the Interface's session pool is not exhausted by repeated links.
-        private void logout(HttpLib api, string id)
+        private void logout(SOLNOTECHttp api, string id)
         {
             onConsole?.Invoke("logout()");
             // Nothing is sent for a null or empty id, so callers can call it after a failed login.
@@ -456,7 +455,7 @@ namespace SOLNOTEC.Devices
                 host = (host ?? string.Empty).Trim();
                 if (host == string.Empty) { return null; }
 
-                using (HttpLib api = http(url(host, useTls), checkSeconds, "application/json"))
+                using (SOLNOTECHttp api = http(url(host, useTls), checkSeconds, "application/json"))
                 {
                     string id = login(api, username ?? string.Empty, password ?? string.Empty);
                     // login returns null both for no reply and for errors that do not look like
@@ -623,7 +622,7 @@ namespace SOLNOTEC.Devices
             // Callers read the result differently: Link ends on true or false and arms a retry on
             // null, retry rearms only on null, and relink rearms on false or null.
             onConsole?.Invoke("attemptLink() - " + Address);
-            HttpLib api = callApi;
+            SOLNOTECHttp api = callApi;
             // Returns false, not null, when already unlinked or disposing, so retry does not
             // rearm.
             if (api == null || disposing) { return false; }
@@ -706,7 +705,7 @@ namespace SOLNOTEC.Devices
         }
 
         // Firmware version, name and model of the Interface.
-        private void identify(HttpLib api, string sessionId)
+        private void identify(SOLNOTECHttp api, string sessionId)
         {
             // The firmware version is kept from the previous read when the reply is missing or not
             // a string; Name and Model are set on every call.
@@ -719,7 +718,7 @@ namespace SOLNOTEC.Devices
         }
 
         // Names of all devices and channels by address.
-        private Dictionary<string, string> deviceNames(HttpLib api, string sessionId)
+        private Dictionary<string, string> deviceNames(SOLNOTECHttp api, string sessionId)
         {
             // Returns an empty map on failure after reporting it, so the link continues with empty
             // device and channel names.
@@ -749,7 +748,7 @@ namespace SOLNOTEC.Devices
         }
 
         // The visible programs, sorted by name; null when the list cannot be read.
-        private List<HomematicProgram> programList(HttpLib api, string sessionId)
+        private List<HomematicProgram> programList(SOLNOTECHttp api, string sessionId)
         {
             // An entry is kept only when it has a non-empty id and name and its isInternal member
             // is not "true" in any letter case; the result is sorted by name ignoring case.
@@ -1099,7 +1098,7 @@ namespace SOLNOTEC.Devices
             // Opens its own session; an unreachable server or refused login skips the refresh
             // without a report.
             onConsole?.Invoke("refreshPrograms()");
-            HttpLib api = callApi;
+            SOLNOTECHttp api = callApi;
             if (api == null || disposing) { return; }
 
             string id = login(api, Username, Password);
@@ -1391,7 +1390,7 @@ namespace SOLNOTEC.Devices
             {
                 if (set.program() != null)
                 {
-                    HttpLib api = callApi;
+                    SOLNOTECHttp api = callApi;
                     if (api == null) { return; }
 
                     string id = login(api, Username, Password);

@@ -360,14 +360,14 @@ namespace SOLNOTEC.SDK.Homematic.Platform
                     return new CPLLCSDKPairedSwitch(this, @switch, _override);
 
                 case HomematicButtons buttons:
-                    var b = new CPLLCSDKPairedButtonList(this, buttons, @"Button", null, null, 50, _override, convertName(buttons.Names()))
+                    var paired = new CPLLCSDKPairedButtonList(this, buttons, @"Button", null, null, 50, _override, convertName(buttons.Names()))
                     {
                         Settings = { useSaveState = false, uiTitle = buttons.Name }
                     };
                     // Presses reported by the unit are routed through pressed to this list's
                     // wrapper.
                     buttons.onPressed = pressed;
-                    return b;
+                    return paired;
 
                 case HomematicPrograms programs:
                     // Records the current program names so that later updates compare against the
